@@ -125,8 +125,8 @@ namespace WsnBuild
         public MakeChannelC(WsnBuild.XmlMis.MisDocument src, bool lvwsn)
         {
             // The limit is on MIS entries before reps are expanded, so the final channel count can
-            // still exceed 31.
-            if (src.cis.Length > 31)
+            // still exceed 32.
+            if (src.cis.Length > 32)
             {
                 Console.Error.WriteLine("Error: MIS contains too many channels: " + src.cis.Length + " found, but only 32 allowed");
                 System.Environment.Exit(1);

@@ -69,13 +69,13 @@ namespace WsnBuild
             string dstChannel;
             if (lvwsn)
             {
-                // The backslash separator ties these paths to Windows; the file is overwritten,
+                // Path.Combine uses the separator of the running system; the file is overwritten,
                 // not appended.
-                dstChannel = remainingArgs[1] + @"\LvChannels.c";
+                dstChannel = System.IO.Path.Combine(remainingArgs[1], "LvChannels.c");
             }
             else
             {
-                dstChannel = remainingArgs[1] + @"\NiChannels.c";
+                dstChannel = System.IO.Path.Combine(remainingArgs[1], "NiChannels.c");
             }
 
             try
@@ -95,7 +95,7 @@ namespace WsnBuild
             // write exits before any header is created.
             if (lvwsn)
             {
-                string dstHeader = remainingArgs[1] + @"\LvChannels.h";
+                string dstHeader = System.IO.Path.Combine(remainingArgs[1], "LvChannels.h");
                 try
                 {
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(dstHeader, false))
