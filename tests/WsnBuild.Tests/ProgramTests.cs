@@ -54,11 +54,9 @@ namespace WsnBuild.Tests
             {
                 info.ArgumentList.Add(arg);
             }
-            info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             using (Process process = Process.Start(info))
             {
-                process.StandardOutput.ReadToEndAsync();
                 string stderr = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 return (process.ExitCode, stderr);
