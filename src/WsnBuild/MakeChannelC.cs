@@ -287,6 +287,9 @@ namespace WsnBuild
             //Used to maintain a "top of VIOTN mem" pointer for allocating arrays
             UInt32 varsityIovEioArraySz = SIZE_OF_VARSITY_EXTRAM;
 
+            //Cursor through the EIO A/B read regions; it ends as the start of the write area
+            UInt32 startOfEioWrite = startOfEioRam;
+
             // These are reset so that calling this method again does not add to the previous
             // layout.
             startOfIovRam = 0;
@@ -499,8 +502,8 @@ namespace WsnBuild
                     // then holds the buffer's start address. Example: depth 4 takes 24 bytes,
                     // giving 0x1FFFE8.
                     UInt32 iovTsSize = 6 * (UInt32)ch.depth; // 6 bytes per timestamp
-                    // No floor check is made here; running below the EIO end is only caught in
-                    // EmitLvChannelsH, and wrapping below zero is not caught at all.
+                    // No floor check is made here; running below the EIO end or wrapping below
+                    // zero is caught in EmitLvChannelsH.
                     varsityIovEioArraySz -= iovTsSize;
                     f.WriteLine("#define " + objectName + "_iovTimeStamp_" + ch.number + "_lo 0x{0:x4}", (UInt16)(varsityIovEioArraySz & 0xffff));
                     // The 32-bit address is split into two u16 halves with bit 15 of the high half
@@ -651,16 +654,16 @@ namespace WsnBuild
                             {
                                 // This uses the same 0x80000000 external tag as the IOV addresses,
                                 // but here the full 32-bit value is printed.
-                                f.WriteLine("#define " + ch.humanName.ToUpper() + "_" + ab + "_RAMREF 0x{0:x4}", (startOfEioRam | 0x80000000));
-                                lvWsnDefCommentBlock.WriteLine("// {0,-2} {1,-30} {2:x8} {3:x}", ch.number, ch.humanName + "_" + ab + "_RAMREF", startOfEioRam, iovDataSize);
+                                f.WriteLine("#define " + ch.humanName.ToUpper() + "_" + ab + "_RAMREF 0x{0:x4}", (startOfEioWrite | 0x80000000));
+                                lvWsnDefCommentBlock.WriteLine("// {0,-2} {1,-30} {2:x8} {3:x}", ch.number, ch.humanName + "_" + ab + "_RAMREF", startOfEioWrite, iovDataSize);
                             }
-                            startOfEioRam += iovDataSize;
+                            startOfEioWrite += iovDataSize;
                         }
                     }
                 }
 
                 // The EIO write area begins where the read area (the A/B copies) ends.
-                endOfEioRam = startOfEioRam;
+                endOfEioRam = startOfEioWrite;
                 foreach (var ch in this.channels)
                 {
                     if (ch.allocateExtEio)
@@ -688,10 +691,11 @@ namespace WsnBuild
                     f.WriteLine("//=====================================================================");
                     f.WriteLine("//  Declare the Ext RAM user boundaries");
                     f.WriteLine("//=====================================================================");
-                    // Read area is startOfEioRam to endOfEioRam and write area is endOfEioRam to
-                    // the lowest IOV buffer; the third value is that lowest IOV address.
+                    // Read area is startOfEioRam to startOfEioWrite (the A/B copies) and write area
+                    // is startOfEioWrite to the lowest IOV buffer; the third value is that lowest
+                    // IOV address.
                     f.WriteLine("EXTERN const ramReference viotn_ExtRamStartReadAddress = 0x{0:x8};", (startOfEioRam | 0x80000000));
-                    f.WriteLine("EXTERN const ramReference viotn_ExtRamStartWriteAddress = 0x{0:x8};", (endOfEioRam | 0x80000000));
+                    f.WriteLine("EXTERN const ramReference viotn_ExtRamStartWriteAddress = 0x{0:x8};", (startOfEioWrite | 0x80000000));
                     f.WriteLine("EXTERN const ramReference viotn_ExtRamReadWriteEndAddress = 0x{0:x8};", (varsityIovEioArraySz | 0x80000000));
                     f.WriteLine("\n\n");
 
@@ -722,12 +726,13 @@ namespace WsnBuild
             f.WriteLine("#define LVWSN_EXTRAM_START    0x{0:x8}", ((endOfEioRam) | 0x80000000));
             // Subtracted before the check below, so when the IOV buffers have grown down past the
             // EIO end this wraps to a huge unsigned length; the exit after it stops the header
-            // from being used, but the line is already written.
+            // from being used, but the line is already written. IOV buffers that wrapped below
+            // zero leave startOfIovRam above the external RAM size.
             f.WriteLine("#define LVWSN_EXTRAM_LENGTH   0x{0:x8}", startOfIovRam - endOfEioRam);
 
             // endOfEioRam and startOfIovRam are only set by EmitChannelsC on a varsity node, so
             // that must run first; otherwise both stay zero and the length is zero.
-            if (endOfEioRam > startOfIovRam)
+            if (endOfEioRam > startOfIovRam || startOfIovRam > SIZE_OF_VARSITY_EXTRAM)
             {
                 Console.Error.WriteLine("Error: External RAM IOV buffers are too deep.  Out of memory.");
                 System.Environment.Exit(1);

@@ -104,10 +104,11 @@ namespace WsnBuild.Tests
             // Only non-passthrough outputs get a token slot; DIO is passthrough.
             Assert.Contains("EXTERN const u8 lvwsn_iovTokenIndexArray[] = {0, 0, 0, 1, 0};", c);
             Assert.DoesNotContain(c, l => l.Contains("_RAMREF 0x"));
-            Assert.Contains("EXTERN const ramReference viotn_ExtRamStartReadAddress = 0x80000320;", c);
-            Assert.Contains("EXTERN const ramReference viotn_ExtRamStartWriteAddress = 0x800004c0;", c);
+            // Read area: the A/B copies from 0; write area: from their end to the lowest IOV buffer.
+            Assert.Contains("EXTERN const ramReference viotn_ExtRamStartReadAddress = 0x80000000;", c);
+            Assert.Contains("EXTERN const ramReference viotn_ExtRamStartWriteAddress = 0x80000320;", c);
             Assert.Contains("EXTERN const ramReference viotn_ExtRamReadWriteEndAddress = 0x801ffdf7;", c);
-            // The header's free area runs from the write start to the lowest IOV buffer.
+            // The header's free area runs from the end of the EIO regions to the lowest IOV buffer.
             Assert.Contains("#define LVWSN_EXTRAM_START    0x800004c0", h);
             Assert.Contains("#define LVWSN_EXTRAM_LENGTH   0x001ff937", h);
         }

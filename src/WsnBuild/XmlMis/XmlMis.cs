@@ -70,9 +70,8 @@ namespace WsnBuild.XmlMis
         public MisDocument(string filename)
         {
             XmlSerializer ser = new XmlSerializer(typeof(MisDocument));
-            // If Deserialize throws, the reader is never closed; the caller in Main exits on any
-            // exception.
-            TextReader reader = new StreamReader(filename);
+            // The using declaration closes the reader even when Deserialize throws.
+            using TextReader reader = new StreamReader(filename);
             object obj = ser.Deserialize(reader);
             MisDocument misObj = (MisDocument)obj;
             reader.Close();
