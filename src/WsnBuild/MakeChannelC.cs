@@ -156,7 +156,7 @@ namespace WsnBuild
                 channel.depth = ch.depth;
                 channel.points = (int) ch.points;
 
-                channel.allocateExtEio = (false);
+                channel.allocateExtEio = false;
 
                 // Only waveform channels get the extra external EIO regions, and only on varsity;
                 // the match on "User" is case-sensitive and checks the raw name.
@@ -214,11 +214,11 @@ namespace WsnBuild
 
                 //Determine channel direction and passthrough specification
                 var type = ch.type.Trim();
-                channel.direction = channel.direction = WsnBuild.MakeChannelC.ChannelDirection.output;
+                channel.direction = ChannelDirection.output;
                 // A trailing 'i' marks an input; every other suffix is treated as output.
                 if (type[type.Length - 1] == 'i')
                 {
-                    channel.direction = WsnBuild.MakeChannelC.ChannelDirection.input;
+                    channel.direction = ChannelDirection.input;
                 }
 
                 // -1 means no passthrough. Any value of 0 or more marks the channel as passthrough
@@ -424,8 +424,7 @@ namespace WsnBuild
             List<String> descriptorList = new List<string>();
             foreach (Channel ch in this.channels)
             {
-                var charManip = ch.misType[0];
-                switch (charManip)
+                switch (ch.misType[0])
                 {
                     case 's':
                     case 'w':
@@ -645,7 +644,7 @@ namespace WsnBuild
                             // The A and B copies hold the waveform payload without its 16-byte
                             // header; for a string channel this subtraction would use the wrong
                             // header size.
-                            UInt32 iovDataSize = ch.iovSize - MakeChannelC.SIZE_OF_WAVEFORM_HEADER;
+                            UInt32 iovDataSize = ch.iovSize - SIZE_OF_WAVEFORM_HEADER;
 
                             // In lvwsn mode the defines and comment lines are skipped but the
                             // pointer still advances, so the read/write boundaries emitted later
