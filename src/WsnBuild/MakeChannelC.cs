@@ -480,7 +480,7 @@ namespace WsnBuild
             f.WriteLine("//  Declare the timestamp FIFOs");
             f.WriteLine("//=====================================================================");
 
-            var temp = new List<string>();
+            var fifoList = new List<string>();
             foreach (Channel ch in this.channels)
             {
                 if (ch.direction == ChannelDirection.output)
@@ -511,12 +511,12 @@ namespace WsnBuild
                     f.WriteLine("#define " + objectName + "_iovTimeStamp_" + ch.number + "_hi 0x{0:x4}", (UInt16)(((varsityIovEioArraySz >> 16) & 0xffff) | 0x8000));
                     lvWsnDefCommentBlock.WriteLine("// {0,-2} {1,-30} {2:x8} {3:x}", ch.number, ch.humanName + "_iovTimeStamp", varsityIovEioArraySz, iovTsSize);
                 }
-                temp.Add("(u16)" + objectName + "_iovTimeStamp_" + ch.number + "_lo, (u16)" + objectName + "_iovTimeStamp_" + ch.number + "_hi");
+                fifoList.Add("(u16)" + objectName + "_iovTimeStamp_" + ch.number + "_lo, (u16)" + objectName + "_iovTimeStamp_" + ch.number + "_hi");
             }
-            f.WriteLine("\nEXTERN const u16 " + objectName + "_iovTimeStampFifo[] = {\n    " + String.Join(",\n    ", temp.ToArray()) + "\n};\n");
+            f.WriteLine("\nEXTERN const u16 " + objectName + "_iovTimeStampFifo[] = {\n    " + String.Join(",\n    ", fifoList.ToArray()) + "\n};\n");
             if (lvwsn)
             {
-                f.WriteLine("\nEXTERN const u16 lvwsn_iovTimeStampFifo[] = {\n    " + String.Join(",\n    ", temp.ToArray()) + "\n};\n");
+                f.WriteLine("\nEXTERN const u16 lvwsn_iovTimeStampFifo[] = {\n    " + String.Join(",\n    ", fifoList.ToArray()) + "\n};\n");
             }
 
 
@@ -524,7 +524,7 @@ namespace WsnBuild
             f.WriteLine("//  Declare the data FIFOs");
             f.WriteLine("//=====================================================================");
 
-            temp = new List<string>();
+            fifoList = new List<string>();
             foreach (Channel ch in this.channels)
             {
                 if (ch.location == ChannelLocation.local)
@@ -550,12 +550,12 @@ namespace WsnBuild
 
                     lvWsnDefCommentBlock.WriteLine("// {0,-2} {1,-30} {2:x8} {3:x}", ch.number, ch.humanName, varsityIovEioArraySz, iovDataSize);
                 }
-                temp.Add("(u16)" + objectName + "_iovData_" + ch.number + "_lo, (u16)" + objectName + "_iovData_" + ch.number + "_hi");
+                fifoList.Add("(u16)" + objectName + "_iovData_" + ch.number + "_lo, (u16)" + objectName + "_iovData_" + ch.number + "_hi");
             }
-            f.WriteLine("\nEXTERN const u16 " + objectName + "_iovDataFifo[] = {\n    " + String.Join(",\n    ", temp.ToArray()) + "\n};\n");
+            f.WriteLine("\nEXTERN const u16 " + objectName + "_iovDataFifo[] = {\n    " + String.Join(",\n    ", fifoList.ToArray()) + "\n};\n");
             if (lvwsn)
             {
-                f.WriteLine("\nEXTERN const u16 lvwsn_iovDataFifo[] = {\n    " + String.Join(",\n    ", temp.ToArray()) + "\n};\n");
+                f.WriteLine("\nEXTERN const u16 lvwsn_iovDataFifo[] = {\n    " + String.Join(",\n    ", fifoList.ToArray()) + "\n};\n");
             }
 
 
@@ -564,7 +564,7 @@ namespace WsnBuild
             f.WriteLine("//=====================================================================");
 
             var nOutputChannels = 0;
-            var temp2 = new List<String>();
+            var tokenIndexList = new List<String>();
             foreach (Channel ch in this.channels)
             {
                 // Only non-passthrough outputs get token slots, numbered 0, 1, 2 in order; every
@@ -572,12 +572,12 @@ namespace WsnBuild
                 // apart.
                 if (ch.direction == ChannelDirection.output && ch.passthrough < 0)
                 {
-                    temp2.Add(nOutputChannels.ToString());
+                    tokenIndexList.Add(nOutputChannels.ToString());
                     ++nOutputChannels;
                 }
                 else
                 {
-                    temp2.Add("0");
+                    tokenIndexList.Add("0");
                 }
             }
             f.WriteLine("EXTERN const u8 " + objectName + "_iovTokenArraySize = " + nOutputChannels.ToString() + ";\n");
@@ -614,10 +614,10 @@ namespace WsnBuild
 
             f.WriteLine();
 
-            f.WriteLine("EXTERN const u8 " + objectName + "_iovTokenIndexArray[] = {" + String.Join(", ", temp2.ToArray()) + "};");
+            f.WriteLine("EXTERN const u8 " + objectName + "_iovTokenIndexArray[] = {" + String.Join(", ", tokenIndexList.ToArray()) + "};");
             if (lvwsn)
             {
-                f.WriteLine("EXTERN const u8 lvwsn_iovTokenIndexArray[] = {" + String.Join(", ", temp2.ToArray()) + "};");
+                f.WriteLine("EXTERN const u8 lvwsn_iovTokenIndexArray[] = {" + String.Join(", ", tokenIndexList.ToArray()) + "};");
             }
 
             f.WriteLine();
