@@ -72,8 +72,7 @@ namespace WsnBuild.XmlMis
             XmlSerializer ser = new XmlSerializer(typeof(MisDocument));
             // The using declaration closes the reader even when Deserialize throws.
             using TextReader reader = new StreamReader(filename);
-            object obj = ser.Deserialize(reader);
-            MisDocument misObj = (MisDocument)obj;
+            MisDocument misObj = (MisDocument)ser.Deserialize(reader);
             reader.Close();
 
             this.version = misObj.version;
